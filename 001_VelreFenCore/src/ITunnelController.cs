@@ -13,7 +13,7 @@ public interface ITunnelController
 
 public enum ConnectionStatus
 {
-    Idle,
+    Disconnected,
     Connecting,
     Connected
 }

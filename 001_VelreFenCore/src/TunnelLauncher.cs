@@ -8,7 +8,8 @@ public sealed record TunnelRequest(
     string ConfigPath,
     WireGuardProfile? WireGuardProfile = null,
     string Protocol = "wireguard",
-    string? ConfigId = null);
+    string? ConfigId = null,
+    DestinationRoutes? Destinations = null);
 
 public sealed record WireGuardProfile(
     string InterfaceAddress,
