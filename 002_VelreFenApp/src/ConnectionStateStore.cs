@@ -128,7 +128,7 @@ internal sealed record LastConnectionServer(
 {
     /// <summary>
     /// The stored ping is the measured route ping, not a raw probe value; ToServer puts it back
-    /// into both PingMs and MeasuredRoutePingMs.
+    /// into both PingMs and MeasuredPingMs.
     /// </summary>
     public static LastConnectionServer FromServer(ServerLocation server)
     {
@@ -148,8 +148,8 @@ internal sealed record LastConnectionServer(
     }
 
     /// <summary>
-    /// Restored servers are marked as tested with the saved ping as the measured route ping, and
-    /// probe values are reset to -1 and 0 because no probe has run in this session.
+    /// Restored servers are marked as tested with the saved ping as the measured ping; loss,
+    /// jitter and test time stay unmeasured because no probe has run in this session.
     /// </summary>
     public ServerLocation ToServer()
     {
@@ -166,11 +166,8 @@ internal sealed record LastConnectionServer(
             true,
             PublicId,
             FromCountryFlag,
-            PingState: "tested",
-            MeasuredRoutePingMs: PingMs,
-            ProbePingMs: -1,
-            ProbeLossPercent: 0,
-            ProbeLastSeenAt: null,
+            TestState: "tested",
+            MeasuredPingMs: PingMs,
             Protocol: Protocol,
             PingOffsetMs: PingOffsetMs);
     }
