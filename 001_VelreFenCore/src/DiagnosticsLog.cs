@@ -102,7 +102,8 @@ public static partial class DiagnosticsLog
         // Null and whitespace input is returned unchanged.
         if (string.IsNullOrWhiteSpace(value)) return value!;
         // The case-insensitive multiline match masks everything after "PrivateKey =" or
-        // "PresharedKey =" on that line.
+        // "PresharedKey =" on that line; only spaces and tabs are skipped, so a blank key never
+        // swallows the next line.
         var redacted = SensitiveLineRegex().Replace(value, "$1 = ******");
         // Masks any standalone run of 40 or more base64 characters with up to two '=' padding.
         // Long non-key tokens are masked too.
@@ -174,7 +175,7 @@ public static partial class DiagnosticsLog
         return queue;
     }
 
-    [GeneratedRegex(@"(?im)^\s*(PrivateKey|PresharedKey)\s*=\s*.+$")]
+    [GeneratedRegex(@"(?im)^[ \t]*(PrivateKey|PresharedKey)[ \t]*=[ \t]*.+$")]
     private static partial Regex SensitiveLineRegex();
 
     [GeneratedRegex(@"(?<![A-Za-z0-9+/=])[A-Za-z0-9+/]{40,}={0,2}(?![A-Za-z0-9+/=])")]
