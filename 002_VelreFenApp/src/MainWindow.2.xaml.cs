@@ -134,66 +134,6 @@ public partial class MainWindow : Window
             : null;
     }
 
-    private void ReplaceServerLocations(IReadOnlyList<ServerLocation> locations)
-    {
-        if (locations.Count == 0)
-        {
-            ClearServerLocations();
-            return;
-        }
-
-        var previousPublicId = _selectedServer.PublicId;
-        var previousName = _selectedServer.Name;
-        // Captured before the list is cleared, so that a route that is starting or running keeps
-        // its selection through the replacement.
-        var preserveConnectedSelection = _connectionStatus is ConnectionStatus.Connecting or ConnectionStatus.Connected;
-        var connectedSelection = _selectedServer;
-
-        _servers.Clear();
-        foreach (var location in locations)
-        {
-            _servers.Add(location);
-        }
-
-        if (preserveConnectedSelection &&
-            connectedSelection.HasRouteConfig &&
-            !_servers.Any(server => IsSameServer(server, connectedSelection)))
-        {
-            // Keep an already-running route visible even if the new list
-            // no longer contains it.
-            _servers.Add(connectedSelection);
-        }
-
-        RefreshSuggestedServers();
-
-        // Selection falls back in order: same PublicId, same name, first routable, first entry.
-        // The list is non-empty here, so First cannot throw.
-        var selected = _servers.FirstOrDefault(server => !string.IsNullOrWhiteSpace(previousPublicId) && string.Equals(server.PublicId, previousPublicId, StringComparison.OrdinalIgnoreCase))
-                       ?? _servers.FirstOrDefault(server => string.Equals(server.Name, previousName, StringComparison.OrdinalIgnoreCase))
-                       ?? _servers.FirstOrDefault(server => server.HasRouteConfig)
-                       ?? _servers.First();
-
-        SelectServerWithoutWritingProfile(selected);
-    }
-
-    private void SelectServerWithoutWritingProfile(ServerLocation server)
-    {
-        _selectedServer = server;
-        // The last probe belonged to the previous selection, so it is discarded.
-        _lastRouteProbe = null;
-        _isSyncingServerSelection = true;
-        try
-        {
-            var suggested = _servers.Contains(server) ? server : null;
-            SuggestedServersList.SelectedItem = suggested;
-            RouteCombo.SelectedItem = server;
-        }
-        finally
-        {
-            _isSyncingServerSelection = false;
-        }
-    }
-
     private void RefreshSuggestedServers()
     {
         _suggestedServers.Clear();
@@ -217,42 +157,6 @@ public partial class MainWindow : Window
         {
             _suggestedServers.Add(server);
         }
-    }
-
-    /// <summary>
-    /// Lower scores rank first. Unmeasured values are replaced by fixed defaults. Example: ping 40,
-    /// loss 0, jitter 4, load 30 and state "tested" give 40 + 0 + 6 + 21 + 0 = 67. A location with
-    /// no measurements and no raw ping scores 650 + 60 + 37.5 + 38.5 + 90 = 876.
-    /// </summary>
-    private static double GetRouteScore(ServerLocation server)
-    {
-        var ping = server.EffectivePingMs > 0 ? server.EffectivePingMs : 650;
-        // Loss uses >= 0 because zero loss is a real measurement, and only a negative value counts
-        // as unmeasured. Ping, jitter and load treat zero as missing.
-        var loss = server.MeasuredLossPercent >= 0 ? server.MeasuredLossPercent : 4;
-        var jitter = server.MeasuredJitterMs > 0 ? server.MeasuredJitterMs : 25;
-        var load = server.LoadPercent > 0 ? server.LoadPercent : 55;
-        // A failed test adds 500. An untested location costs 30 if it has a raw ping and 90
-        // otherwise.
-        var statusPenalty = server.TestState switch
-        {
-            "tested" => 0,
-            "testing" => 20,
-            "failed" => 500,
-            _ when server.PingMs > 0 => 30,
-            _ => 90,
-        };
-
-        return ping + (loss * 15) + (jitter * 1.5) + (load * 0.7) + statusPenalty;
-    }
-
-    private void ClearServerLocations()
-    {
-        _servers.Clear();
-        _suggestedServers.Clear();
-        // Cached configs belong to the old list, so they are dropped with it.
-        _locationConfigCache.Clear();
-        SelectServerWithoutWritingProfile(CreateEmptyRouteState());
     }
 
     private static ServerLocation CreateEmptyRouteState()
@@ -498,108 +402,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<bool> EnsureActivePackageBeforeConnectAsync()
-    {
-        if (_authSession is null)
-        {
-            _lastAction = "برای اتصال ابتدا وارد شوید";
-            DiagnosticsLog.Warn("Connect blocked because the user is not signed in.");
-            ShowLogin();
-            RefreshUi();
-            return false;
-        }
-
-        // A cached active status skips the network check; only an inactive one is queried again.
-        var status = _subscriptionStatus.HasActivePackage
-            ? _subscriptionStatus
-            : await CheckCurrentSubscriptionAsync(updateUi: false);
-        if (status.HasActivePackage)
-        {
-            return true;
-        }
-
-        // For status "unknown" the returned error text is shown, since the package state could not
-        // be determined. Otherwise the generic subscription message is shown.
-        var message = status.Status == "unknown" && !string.IsNullOrWhiteSpace(status.ErrorMessage)
-            ? status.ErrorMessage
-            : "برای اتصال باید اشتراک فعال Callero داشته باشید.";
-        _lastAction = "برای اتصال اشتراک فعال لازم است";
-        DiagnosticsLog.Warn("Connect blocked because no active subscription was found. status=" + status.Status + "; message=" + message);
-        RefreshUi();
-        MessageBox.Show(this, message, "اشتراک فعال نیست", MessageBoxButton.OK, MessageBoxImage.Information);
-        return false;
-    }
-
-    private async Task<LocationConfigResult> EnsureLocationConfigAsync(
-        ServerLocation server,
-        bool showErrors,
-        RouteTransport? transport = null)
-    {
-        // Locations without a PublicId use the default free profile. No sign-in, cache or request
-        // is involved.
-        if (string.IsNullOrWhiteSpace(server.PublicId))
-        {
-            var fallback = WireGuardProfile.DefaultFree(server.Endpoint);
-            return new LocationConfigResult(fallback.ToConfigText(), fallback, server.Protocol);
-        }
-
-        // Only successful results are cached. Failures are rethrown, so a later call fetches
-        // again.
-        var cacheKey = BuildLocationConfigCacheKey(server, transport);
-        if (_locationConfigCache.TryGetValue(cacheKey, out var cached))
-        {
-            return cached;
-        }
-
-        if (_authSession is null)
-        {
-            throw new InvalidOperationException("برای استفاده از این مسیر ابتدا وارد شوید.");
-        }
-
-        _lastAction = "در حال آماده‌سازی " + server.DisplayName;
-        RefreshUi();
-
-        try
-        {
-            var result = await _apiClient.GetServerConfigAsync(server.PublicId, _authSession.AccessToken, transport);
-            _locationConfigCache[cacheKey] = result;
-            if (transport is null)
-            {
-                // Only the default config updates the listed location;
-                // transport attempts must not make it appear on a
-                // fallback endpoint.
-                UpdateServerAfterConfigFetch(server, result);
-            }
-            MarkCalleroAccessVerified();
-            DiagnosticsLog.Info(
-                $"Loaded protected Callero config. location={server.DisplayName}; publicId={server.PublicId}; " +
-                $"protocol={result.Protocol}; configId={result.ConfigId ?? "<empty>"}; " +
-                $"endpoint={result.Profile?.PeerEndpoint ?? server.Endpoint}");
-            return result;
-        }
-        catch (CalleroApiException exception)
-        {
-            ApplyRouteConfigApiFailure(exception);
-            var message = GetFriendlyApiError(exception, "آماده‌سازی مسیر انتخاب‌شده ناموفق بود.");
-            DiagnosticsLog.Error("Loading Callero config failed for " + server.DisplayName + ".", exception);
-            if (showErrors)
-            {
-                MessageBox.Show(this, message, "مسیر", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            throw;
-        }
-        catch (Exception exception)
-        {
-            var message = GetFriendlyApiError(exception, "آماده‌سازی مسیر انتخاب‌شده ناموفق بود.");
-            DiagnosticsLog.Error("Loading Callero config failed for " + server.DisplayName + ".", exception);
-            if (showErrors)
-            {
-                MessageBox.Show(this, message, "مسیر", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-            throw;
-        }
-    }
-
     /// <summary>
     /// Example: PublicId "abc" gives "abc" for the default config, and "abc|" plus the transport's
     /// CacheKey for a transport attempt, so the two never overwrite each other. PublicId is not
@@ -697,44 +499,5 @@ public partial class MainWindow : Window
         {
             _isSyncingServerSelection = false;
         }
-    }
-
-    private IReadOnlyCollection<TunnelApp> BuildConnectionAllowedApps()
-    {
-        // Duplicates are detected by path, case-insensitively, so an executable already selected
-        // is not added twice.
-        var selectedApps = _apps
-            .Where(app => app.IsAllowed)
-            .Select(app => app.CreateRoutingSnapshot())
-            .ToList();
-
-        // Keep related executables of the selected games in the same
-        // protected scope.
-        foreach (var relatedApp in InstalledAppScanner.ExpandRelatedGameExecutables(selectedApps))
-        {
-            if (selectedApps.All(app => !string.Equals(app.Path, relatedApp.Path, StringComparison.OrdinalIgnoreCase)))
-            {
-                selectedApps.Add(relatedApp);
-                DiagnosticsLog.Info("Added hidden related game executable: " + relatedApp.Name + "; " + relatedApp.Path);
-            }
-        }
-
-        foreach (var runningApp in _runningGameRelatedApps)
-        {
-            if (selectedApps.All(app => !string.Equals(app.Path, runningApp.Path, StringComparison.OrdinalIgnoreCase)))
-            {
-                selectedApps.Add(runningApp);
-                DiagnosticsLog.Info("Added running game related executable: " + runningApp.Name + "; " + runningApp.Path);
-            }
-        }
-
-        // Runs after both expansions, so the client's own executable cannot re-enter through a
-        // related or running app.
-        if (selectedApps.RemoveAll(app => StaticWireGuardConfig.IsCalleroExecutable(app.Path)) > 0)
-        {
-            DiagnosticsLog.Warn("Removed Callero.exe from selected tunnel apps; API traffic stays direct.");
-        }
-
-        return selectedApps;
     }
 }

@@ -433,47 +433,6 @@ public partial class MainWindow : Window
         await RunRouteTestAsync("Startup route auto-test", true, true);
     }
 
-    private void RestoreSelectedApps(IReadOnlyList<LastConnectionApp> apps)
-    {
-        var selectedPaths = apps
-            .Where(app => !string.IsNullOrWhiteSpace(app.Path))
-            .Select(app => app.Path)
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Apps already listed are selected exactly when their path was saved; all others are
-        // cleared. Path matching ignores case, to match the saved set.
-        foreach (var app in _apps)
-        {
-            app.IsAllowed = selectedPaths.Contains(app.Path);
-        }
-
-        // Saved apps that are not in the list are added back only if the file still exists. Blank
-        // or duplicate paths are skipped, so a restore never adds the same path twice.
-        foreach (var saved in apps)
-        {
-            if (string.IsNullOrWhiteSpace(saved.Path)
-                || _apps.Any(app => string.Equals(app.Path, saved.Path, StringComparison.OrdinalIgnoreCase))
-                || !File.Exists(saved.Path))
-            {
-                continue;
-            }
-
-            _apps.Add(new TunnelApp
-            {
-                Id = saved.Id,
-                Name = saved.Name,
-                Path = saved.Path,
-                Kind = saved.Kind,
-                DiscoverySource = saved.DiscoverySource ?? "نشست قبلی",
-                InstallDirectory = saved.InstallDirectory,
-                PolicyKey = saved.PolicyKey,
-                PolicyIconData = saved.PolicyIconData,
-                IsAllowed = true
-            });
-        }
-
-        ApplyGameFilter();
-    }
-
     private bool TryRestoreUtilitySelection(string name, AppKind previousKind)
     {
         if (previousKind is not (AppKind.Launcher or AppKind.Utility))
@@ -492,63 +451,6 @@ public partial class MainWindow : Window
 
         utility.IsAllowed = true;
         return true;
-    }
-
-    private void RestoreSelectedServer(LastConnectionServer server)
-    {
-        // A saved server is matched by PublicId first, then by Endpoint, then by Name. Blank
-        // identifiers are skipped so an empty id cannot match a server that also lacks one. The
-        // match returned is the first candidate in list order that passes any of the three tests.
-        var match = _servers.FirstOrDefault(candidate =>
-            (!string.IsNullOrWhiteSpace(server.PublicId) && string.Equals(candidate.PublicId, server.PublicId, StringComparison.OrdinalIgnoreCase))
-            || (!string.IsNullOrWhiteSpace(server.Endpoint) && string.Equals(candidate.Endpoint, server.Endpoint, StringComparison.OrdinalIgnoreCase))
-            || string.Equals(candidate.Name, server.Name, StringComparison.CurrentCultureIgnoreCase));
-        // If the saved server no longer appears in the loaded list, it is rebuilt from the saved
-        // data and appended. This keeps the restored connection selectable.
-        if (match is null)
-        {
-            match = server.ToServer();
-            _servers.Add(match);
-            RefreshSuggestedServers();
-        }
-
-        SelectServerWithoutWritingProfile(match);
-    }
-
-    private async Task StopRecoveredConnectionIfNeededAsync(string reason)
-    {
-        if (!_connectionRecoveredFromPreviousRun)
-        {
-            return;
-        }
-
-        DiagnosticsLog.Warn("Stopping recovered connection. reason=" + reason);
-        await _tunnelController.StopExistingAsync(CancellationToken.None);
-        _connectionRecoveredFromPreviousRun = false;
-        _connectionStatus = ConnectionStatus.Disconnected;
-        _connectedAt = null;
-        _connectionStateStore.Clear(reason);
-        RefreshUi();
-    }
-
-    /// <summary>
-    /// Unlike StopRecoveredConnectionIfNeededAsync, this runs whenever the store holds an active
-    /// record, even if the UI never took over that connection.
-    /// </summary>
-    private async Task StopSavedConnectionIfPresentAsync(string reason)
-    {
-        if (_connectionStateStore.LoadActive() is null)
-        {
-            return;
-        }
-
-        DiagnosticsLog.Warn("Stopping saved active connection without UI recovery. reason=" + reason);
-        await _tunnelController.StopExistingAsync(CancellationToken.None);
-        _connectionRecoveredFromPreviousRun = false;
-        _connectionStatus = ConnectionStatus.Disconnected;
-        _connectedAt = null;
-        _connectionStateStore.Clear(reason);
-        RefreshUi();
     }
 
     private void ApplyAppVersionLabels()
@@ -687,10 +589,5 @@ public partial class MainWindow : Window
             result.Update?.ChangelogUrl ?? string.Empty,
             result.Update?.StartsAt,
             result.Update?.EndsAt);
-    }
-
-    private static int ToPixelSize(double deviceIndependentPixels, double dpiScale)
-    {
-        return (int)Math.Round(deviceIndependentPixels * dpiScale);
     }
 }

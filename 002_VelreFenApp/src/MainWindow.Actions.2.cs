@@ -70,25 +70,6 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Any view name other than "Profile" or "Settings" shows the dashboard title. However, an
-    /// unknown name still collapses all three panels and clears every nav highlight.
-    /// </summary>
-    private void ShowShell(string view)
-    {
-        LoginView.Visibility = Visibility.Collapsed;
-        OtpView.Visibility = Visibility.Collapsed;
-        ShellView.Visibility = Visibility.Visible;
-        DashboardView.Visibility = view == "Dashboard" ? Visibility.Visible : Visibility.Collapsed;
-        ProfileView.Visibility = view == "Profile" ? Visibility.Visible : Visibility.Collapsed;
-        SettingsView.Visibility = view == "Settings" ? Visibility.Visible : Visibility.Collapsed;
-        DashboardNav.Background = view == "Dashboard" ? _activeNavBrush : _transparentBrush;
-        ProfileNav.Background = view == "Profile" ? _activeNavBrush : _transparentBrush;
-        SettingsNav.Background = view == "Settings" ? _activeNavBrush : _transparentBrush;
-        MainTitleText.Text = view switch { "Profile" => "پروفایل", "Settings" => "تنظیمات", _ => "مدیریت اتصال" };
-        RefreshUi();
-    }
-
-    /// <summary>
     /// Hidden unlock gesture: repeated clicks on the brand header enable routing test targets for
     /// the rest of the session. It does nothing if the scanner reports they cannot be enabled, or
     /// once they are already unlocked.
@@ -331,34 +312,6 @@ public partial class MainWindow
         await CheckCurrentSubscriptionAsync(discoverPackages: true);
     }
 
-    private void AllowedAppChanged(object sender, RoutedEventArgs e)
-    {
-        // Skips events raised while the view is still loading or while a selection is being
-        // applied programmatically. Otherwise those events would be saved as user choices.
-        if (!_isViewReady || _webApplyingSelection)
-        {
-            return;
-        }
-
-        var selectedCount = _apps.Count(app => app.IsAllowed);
-        // clearWhenEmpty is false, so unticking every game does not clear the stored selection.
-        _gameSelectionStore.Save(_apps, clearWhenEmpty: false);
-        WriteStaticProfile(FaNumber(selectedCount) + " بازی برای مسیر انتخاب شد");
-        DiagnosticsLog.Info($"Allowed game selection changed. Count={selectedCount}");
-        RefreshUi();
-    }
-
-    private void RefreshDetectedGamesClick(object sender, RoutedEventArgs e)
-    {
-        // The policy refresh runs unawaited and in parallel with the local rescan. Its result is
-        // not waited for here.
-        _ = RefreshAppPolicyAsync();
-        DiagnosticsLog.Info("User requested detected game scan refresh.");
-        LoadDetectedGames(select: false);
-        WriteStaticProfile("اسکن بازی‌های شناسایی‌شده به‌روزرسانی شد");
-        RefreshUi();
-    }
-
     private async void ReloadRoutesClick(object sender, RoutedEventArgs e)
     {
         // The route catalog is not reloaded while a connection is up or starting, or while
@@ -374,93 +327,6 @@ public partial class MainWindow
         await LoadRemoteRouteCatalogAsync();
     }
 
-    private void AddGameClick(object sender, RoutedEventArgs e)
-    {
-        var dialog = new OpenFileDialog
-        {
-            Title = "افزودن فایل اجرایی بازی",
-            Filter = "فایل اجرایی بازی (*.exe)|*.exe",
-            CheckFileExists = true,
-            Multiselect = true,
-            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
-        };
-
-        if (dialog.ShowDialog(this) != true)
-        {
-            DiagnosticsLog.Info("Manual game add canceled.");
-            return;
-        }
-
-        var addedCount = 0;
-        var selectedExistingCount = 0;
-        var rejectedFiles = new List<string>();
-        foreach (var gamePath in dialog.FileNames)
-        {
-            DiagnosticsLog.Info($"Manual game add requested: {gamePath}");
-            if (!InstalledAppScanner.TryCreateManualGame(gamePath, out var game, out var error) || game is null)
-            {
-                rejectedFiles.Add(IOPath.GetFileName(gamePath) + ": " + error);
-                DiagnosticsLog.Warn($"Manual game add rejected: {gamePath}; {error}");
-                continue;
-            }
-
-            // Adding a game by hand unhides it. The hidden list is saved only when something was
-            // actually removed.
-            if (_hiddenAppPaths.Remove(game.Path))
-            {
-                _hiddenAppsStore.Save(_hiddenAppPaths);
-            }
-
-            // Paths are compared case-insensitively, matching Windows file paths. A duplicate
-            // selects the existing entry rather than adding a second one.
-            var existing = _apps.FirstOrDefault(app => string.Equals(app.Path, game.Path, StringComparison.OrdinalIgnoreCase));
-            if (existing is not null)
-            {
-                existing.IsAllowed = true;
-                selectedExistingCount++;
-                DiagnosticsLog.Info($"Manual game already existed and was selected: {existing.Name}; {existing.Path}");
-                continue;
-            }
-
-            game.IsAllowed = true;
-            _apps.Add(game);
-            addedCount++;
-        }
-
-        if (addedCount > 0 || selectedExistingCount > 0)
-        {
-            GameSearchBox.Text = string.Empty;
-            // The source list is reset to the full list, since the search was just cleared.
-            GameLibraryList.ItemsSource = _apps;
-            _lastAction = FaNumber(addedCount) + " بازی افزوده شد و " + FaNumber(selectedExistingCount) + " بازی موجود انتخاب شد";
-            _gameSelectionStore.Save(_apps, clearWhenEmpty: false);
-            WriteStaticProfile(_lastAction);
-        }
-        else
-        {
-            _lastAction = "هیچ بازی‌ای افزوده نشد";
-        }
-        ApplyGameFilter();
-        RefreshUi();
-
-        if (rejectedFiles.Count > 0)
-        {
-            // Lists at most eight rejected files. For example, 11 rejections show 8 names plus "3
-            // more".
-            var message = "برخی فایل‌ها افزوده نشدند:\n\n" + string.Join("\n", rejectedFiles.Take(8));
-            if (rejectedFiles.Count > 8)
-            {
-                message += "\n...و " + FaNumber(rejectedFiles.Count - 8) + " مورد دیگر.";
-            }
-
-            MessageBox.Show(this, message, "افزودن بازی", MessageBoxButton.OK, MessageBoxImage.Warning);
-        }
-        else if (addedCount > 0 || selectedExistingCount > 0)
-        {
-            MessageBox.Show(this, _lastAction, "افزودن بازی", MessageBoxButton.OK, MessageBoxImage.Information);
-        }
-    }
-
     private void GameSearchChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => ApplyGameFilter();
 
     private void ApplyGameFilter()
@@ -472,17 +338,6 @@ public partial class MainWindow
             ? _apps
             : _apps.Where(app =>
                 $"{app.Name} {app.Path} {app.DiscoverySource}".ToLowerInvariant().Contains(query)).ToList();
-    }
-
-    private async void ServerSelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
-    {
-        if (_isSyncingServerSelection ||
-            sender is not System.Windows.Controls.ListBox { SelectedItem: ServerLocation server })
-        {
-            return;
-        }
-
-        await HandleServerSelectionAsync(server);
     }
 
     private async void RouteComboChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

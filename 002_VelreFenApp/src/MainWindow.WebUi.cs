@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using VelreFen.Core;
@@ -217,129 +218,6 @@ public partial class MainWindow
             ? server.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)
             : server.PublicId;
 
-    private async void OnWebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
-    {
-        // Only messages from the bundled page (https, that host, port 443, /index.html) are
-        // handled. Anything else is dropped without a reply. This async void handler catches every
-        // exception below, so none reach the dispatcher.
-        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out Uri? source) ||
-            source.Scheme != Uri.UriSchemeHttps ||
-            source.Host != "webui.velrefen.example" ||
-            source.Port != 443 ||
-            source.AbsolutePath != "/index.html")
-        {
-            return;
-        }
-
-        string? requestId = null;
-        try
-        {
-            // Messages over 65,536 UTF-16 characters are dropped without a reply.
-            if (e.WebMessageAsJson.Length > 64 * 1024)
-            {
-                return;
-            }
-
-            using JsonDocument document = JsonDocument.Parse(e.WebMessageAsJson);
-            JsonElement message = document.RootElement;
-            if (GetWebString(message, "type") != "command")
-            {
-                return;
-            }
-
-            // A missing requestId is empty, and SendWebResult then sends nothing. IDs longer than
-            // 80 characters end the request with no reply.
-            requestId = GetWebString(message, "requestId");
-            if (requestId.Length > 80)
-            {
-                return;
-            }
-
-            string command = GetWebString(message, "command");
-            // A missing or non-object payload becomes an undefined element; GetWebString returns
-            // empty for it.
-            JsonElement payload =
-                message.TryGetProperty("payload", out JsonElement rawPayload) &&
-                rawPayload.ValueKind == JsonValueKind.Object
-                    ? rawPayload
-                    : default;
-
-            // "ready" and "cancelRouteTest" skip the startup, busy and forced-update gates. Cancel
-            // has to work while a route test holds the busy flag. Clearing the cached state makes
-            // a reloaded page receive a full state even if nothing changed.
-            if (command == "ready")
-            {
-                _lastWebState = null;
-                MarkWebUiReady();
-                PublishWebState();
-                SendWebResult(requestId, true);
-                return;
-            }
-
-            if (command == "cancelRouteTest")
-            {
-                CancelRouteTestClick(this, new RoutedEventArgs());
-                SendWebResult(requestId, true);
-                return;
-            }
-
-            if (!_startupInitialized)
-            {
-                throw new InvalidOperationException("راه‌اندازی برنامه هنوز تمام نشده است.");
-            }
-
-            if (_webCommandBusy || _isRefreshingAllowedApps)
-            {
-                throw new InvalidOperationException("عملیات قبلی هنوز تمام نشده است.");
-            }
-
-            // While a forced update is active, only update and log commands are accepted.
-            if (_isForceUpdateActive && command is not ("updateDownload" or "updateChangelog" or "openLogFolder" or "openLogFile" or "copyLogPath"))
-            {
-                throw new InvalidOperationException("برای ادامه، برنامه را به‌روزرسانی کنید.");
-            }
-
-            // The busy flag is set before the first await. A second command that arrives on the UI
-            // thread while this one awaits is rejected by the check above.
-            _webCommandBusy = true;
-            // The `or` pattern binds to `command is`. Selecting a server or games while
-            // disconnected (and not recovered from a previous run) runs "quietly": the page is not
-            // shown as busy and the UI is not refreshed first.
-            _webQuietSelection =
-                _connectionStatus == ConnectionStatus.Disconnected &&
-                !_connectionRecoveredFromPreviousRun &&
-                command is "setAllowedApps" or "selectServer";
-            try
-            {
-                if (!_webQuietSelection)
-                {
-                    RefreshUi();
-                }
-
-                await ExecuteWebCommandAsync(command, payload);
-            }
-            finally
-            {
-                // Flags are cleared before the final refresh so the published state no longer
-                // shows busy. The success result is sent only after that.
-                _webQuietSelection = false;
-                _webCommandBusy = false;
-                RefreshUi();
-            }
-
-            SendWebResult(requestId, true);
-        }
-        catch (Exception exception)
-        {
-            DiagnosticsLog.Warn("Web UI command failed: " + exception.GetType().Name);
-            // Only InvalidOperationException and ArgumentException messages reach the page; other
-            // failures get generic text. The log records just the exception type name.
-            SendWebResult(requestId, false, exception is InvalidOperationException or ArgumentException
-                ? exception.Message
-                : "اجرای این درخواست انجام نشد. دوباره تلاش کنید.");
-            RefreshUi();
-        }
-    }
     private async Task ExecuteWebCommandAsync(string command, JsonElement payload)
     {
         switch (command)
@@ -634,6 +512,13 @@ public partial class MainWindow
             case "dismissUpdate":
                 DismissUpdateNoticeClick(this, new RoutedEventArgs());
                 break;
+            case "brandClick":
+                // The synthetic click carries the current tick count as its timestamp, so the
+                // handler sees it as happening now.
+                BrandHeaderMouseLeftButtonDown(
+                    this,
+                    new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left));
+                break;
             case "openSocial":
                 (string url, string label) = GetWebString(payload, "channel") switch
                 {
@@ -712,31 +597,6 @@ public partial class MainWindow
         else if (_connectionStatus == ConnectionStatus.Connected)
         {
             await DisconnectAsync();
-        }
-    }
-
-    private void SendWebResult(string? requestId, bool ok, string? error = null)
-    {
-        // Commands without a requestId, or sent while the WebView is unavailable, get no result.
-        if (string.IsNullOrEmpty(requestId) || _allowWindowClose || _webUiNeedsRecreate ||
-            ClientWebView.Visibility != Visibility.Visible || ClientWebView.CoreWebView2 is null)
-        {
-            return;
-        }
-
-        try
-        {
-            ClientWebView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new
-            {
-                type = "result",
-                requestId,
-                ok,
-                error
-            }, WebJson));
-        }
-        catch (Exception exception) when (
-            exception is InvalidOperationException or COMException)
-        {
         }
     }
 
