@@ -217,6 +217,16 @@ PersistentKeepalive = {8}
 
     private static string FormatAllowedApps(IReadOnlyCollection<string> allowedApps)
         => allowedApps.Count == 0 ? "none" : string.Join(", ", allowedApps);
+
+    /// <summary>
+    /// True for this client's own executable, which a user's app list must not route.
+    /// </summary>
+    public static bool IsCalleroExecutable(string? path)
+    {
+        var processPath = Environment.ProcessPath;
+        return !string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(processPath)
+               && string.Equals(Path.GetFullPath(path), Path.GetFullPath(processPath), StringComparison.OrdinalIgnoreCase);
+    }
 }
 
 public sealed class TunnelApp
