@@ -21,15 +21,13 @@ public partial class MainWindow : Window
             ? LoadSavedGameSelectionsForCurrentMode()
             : _apps
                 .Where(app => app.IsAllowed)
-                .Select(app => new SavedGameSelection
-                {
-                    Id = app.Id,
-                    Name = app.Name,
-                    Path = app.Path,
-                    Kind = app.Kind,
-                    DiscoverySource = app.DiscoverySource,
-                    InstallDirectory = app.InstallDirectory
-                })
+                .Select(app => new SavedGameSelection(
+                    app.Name,
+                    app.Path,
+                    app.Kind,
+                    app.DiscoverySource,
+                    app.InstallDirectory,
+                    app.PolicyKey))
                 .ToList();
 
         // Paths are matched case-insensitively and duplicates collapse to the first entry. Blank
@@ -79,7 +77,7 @@ public partial class MainWindow : Window
                     continue;
                 }
 
-                DiagnosticsLog.Info($"Saved policy process omitted because it was not discovered. process={saved.Name}; friendlyName={saved.PolicyFriendlyName}; path={saved.Path}");
+                DiagnosticsLog.Info($"Saved policy process omitted because it was not discovered. process={saved.Name}; path={saved.Path}");
                 continue;
             }
 

@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         // is kept, so its own details are not overwritten.
         var currentStatus = _subscriptionStatus.HasActivePackage
             ? _subscriptionStatus
-            : new SubscriptionStatus(true, "دسترسی Callero تایید شد", "verified_by_config", null, DateTimeOffset.Now);
+            : new SubscriptionStatus(true, "دسترسی Callero تایید شد", "verified_by_config", null, DateTimeOffset.Now, null);
         _subscriptionStatus = currentStatus;
         SaveCurrentSession(currentStatus);
     }

@@ -117,7 +117,7 @@ public partial class MainWindow
             // the cached profile.
             var locationConfig = await EnsureLocationConfigAsync(
                 _selectedServer,
-                preferCachedProfile: false,
+                showErrors: false,
                 transport: _activeTransport
             );
             _configPath = WriteRouteProfile(
@@ -191,7 +191,7 @@ public partial class MainWindow
             {
                 var locationConfig = await EnsureLocationConfigAsync(
                     _selectedServer,
-                    preferCachedProfile: false,
+                    showErrors: false,
                     transport: transport
                 );
                 // A duplicate on the last attempt leaves the loop and reaches the throw below.
@@ -258,9 +258,7 @@ public partial class MainWindow
             return StaticWireGuardConfig.WriteEffectiveConfig(
                 allowedApps,
                 _selectedServer,
-                locationConfig,
-                qosRuleIdentifier: null,
-                includeProcessMappings: destinations is not { IsEmpty: false }
+                locationConfig
             );
         }
 
@@ -268,8 +266,7 @@ public partial class MainWindow
             allowedApps,
             locationConfig,
             SingBoxConfig.PickFreePort(),
-            qosRuleIdentifier: null,
-            destinations
+            destinations: destinations
         );
     }
 

@@ -54,6 +54,83 @@ public partial class MainWindow : Window
     private AppSettings _appSettings = AppSettings.Default;
     private string _stableDeviceId = string.Empty;
 
+    // ICMP echoes per route probe; the loss figure is the share of these that got no reply.
+    private const int RouteProbeIcmpSamples = 4;
+    // Clicks on the brand that unlock the routing test targets; also the startup poll step in ms.
+    private const int RoutingTestUnlockClickThreshold = 7;
+    private const string WebViewRuntimeDownloadUrl = "https://developer.microsoft.com/microsoft-edge/webview2/";
+
+    private readonly SolidColorBrush _activeNavBrush;
+    private ObservableCollection<ServerLocation> _servers;
+    private ServerLocation _selectedServer;
+    private CalleroCatalog? _selectedCategory;
+    private AuthSession? _authSession;
+    private ConnectionStatus _connectionStatus = ConnectionStatus.Disconnected;
+    private DateTimeOffset? _connectedAt;
+    private string? _configPath;
+    private RouteTransport? _activeTransport;
+    private HashSet<string>? _activeAllowedAppPaths;
+    private WindowsDestinationPolicy? _destinationPolicy;
+    private DestinationRoutes? _activeDestinationRoutes;
+    private long _activeAppPolicyRevision;
+    private RouteProbeResult? _lastRouteProbe;
+    private int _connectingProtocolNumber;
+    private int _connectingProtocolCount;
+    private AppUpdateInfo? _forceUpdateInfo;
+    private AppUpdateInfo? _activeUpdateNotice;
+    private string? _dismissedUpdateNoticeKey;
+    private CancellationTokenSource? _routeTestCancellation;
+    private int _routeTestCompletedCount;
+    private int _routeTestTotalCount;
+    private DateTimeOffset? _routeTestFinishedAt;
+    private int _routingTestUnlockClickCount;
+    private Forms.NotifyIcon? _trayIcon;
+    private Forms.ToolStripMenuItem? _trayStatusMenuItem;
+    private Forms.ToolStripMenuItem? _trayShowMenuItem;
+    private Forms.ToolStripMenuItem? _trayDisconnectMenuItem;
+    private Forms.ToolStripMenuItem? _trayOpenLogsMenuItem;
+    private Forms.ToolStripMenuItem? _trayQuitMenuItem;
+    private Border? _webUiErrorPanel;
+    private string? _lastWebState;
+    private double _normalMinimumWidth;
+    private double _normalMinimumHeight;
+    private WindowsGameRouteReporter? _gameRouteReporter;
+    private CancellationTokenSource? _gameRouteReporterStop;
+    private Task? _gameRouteReporterRun;
+    private TunnelApp[] _gameRouteReporterLibrary = [];
+    private AuthSession? _gameRouteReporterSession;
+    private bool _gameRouteReporterAllowUpload;
+
+    // Ready flags: the controls may be driven, and the start-up routine has finished.
+    private bool _isViewReady;
+    private bool _startupInitialized;
+    private bool _allowWindowClose;
+    private bool _hasShownTrayNotice;
+    private bool _hasAttemptedStartupRouteTest;
+    private bool _connectionRecoveredFromPreviousRun;
+    private bool _isAuthBusy;
+    private bool _isCheckingSubscription;
+    private bool _isCheckingUpdate;
+    private bool _isForceUpdateActive;
+    private bool _isLoadingLocations;
+    private bool _isTestingRoute;
+    private bool _isAutoRouteTestRunning;
+    private bool _isSwitchingServer;
+    private bool _isPreparingConnection;
+    private bool _isRefreshingAllowedApps;
+    private bool _isApplyingAppPolicy;
+    private bool _isScanningAppLibrary;
+    private bool _routingTestTargetsUnlocked;
+    private bool _isSyncingServerSelection;
+    private bool _isSyncingCategorySelection;
+    private bool _isSyncingOtpText;
+    private bool _webCommandBusy;
+    private bool _webQuietSelection;
+    private bool _webApplyingSelection;
+    private bool _webUiNeedsRecreate;
+    private bool _webUiEventsAttached;
+    private bool _webUiCloseHandlerAttached;
+
     public MainWindow()
     {
         DiagnosticsLog.StartSession();
@@ -430,7 +507,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        await RunRouteTestAsync("Startup route auto-test", true, true);
+        // The best route is picked only when the user prefers it over the last connected one.
+        await RunRouteTestAsync("Startup route auto-test", _appSettings.PreferBestPingOnStartup, true);
     }
 
     private bool TryRestoreUtilitySelection(string name, AppKind previousKind)

@@ -100,7 +100,7 @@ public partial class MainWindow
         DiagnosticsLog.Info("Hidden routing test targets unlocked for this app session.");
         // Rescan so that test targets become visible in the game list without changing the current
         // selection.
-        LoadDetectedGames(select: false);
+        LoadDetectedGames();
         _lastAction = "حالت تست مسیر فعال شد";
         RefreshUi();
         e.Handled = true;
@@ -246,7 +246,7 @@ public partial class MainWindow
                 result.Identifier,
                 "phone",
                 DateTimeOffset.Now,
-                IsGuest: false,
+                HasActivePackage: false,
                 "دسترسی Callero بررسی نشده");
             _signedInPhone = result.Identifier;
             // The session is persisted before the subscription check, so a failure in that check
@@ -256,7 +256,7 @@ public partial class MainWindow
             DiagnosticsLog.Info($"OTP verified through Callero API for phone:{_signedInPhone}.");
             ShowShell("Dashboard");
             _lastAction = "وارد شدید. در حال بررسی اشتراک";
-            await CheckCurrentSubscriptionAsync(discoverPackages: false);
+            await CheckCurrentSubscriptionAsync(showErrors: false);
         }
         catch (Exception ex)
         {
@@ -309,7 +309,7 @@ public partial class MainWindow
             return;
         }
 
-        await CheckCurrentSubscriptionAsync(discoverPackages: true);
+        await CheckCurrentSubscriptionAsync(showErrors: true);
     }
 
     private async void ReloadRoutesClick(object sender, RoutedEventArgs e)

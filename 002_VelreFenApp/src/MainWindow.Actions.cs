@@ -159,6 +159,9 @@ public partial class MainWindow
             Kind = app.Kind,
             DiscoverySource = app.DiscoverySource,
             InstallDirectory = app.InstallDirectory,
+            // The destination policy resolves an app by its policy entry, so the copy keeps it.
+            PolicyKey = app.PolicyKey,
+            PolicyIconData = app.PolicyIconData,
             IsAllowed = true
         };
     }

@@ -189,7 +189,7 @@ public partial class MainWindow
         string? encoded = null;
         try
         {
-            using Icon? source = Icon.ExtractAssociatedIcon(path);
+            using Icon? source = System.Drawing.Icon.ExtractAssociatedIcon(path);
             if (source is not null)
             {
                 using Bitmap bitmap = source.ToBitmap();
@@ -335,7 +335,7 @@ public partial class MainWindow
                 // Does nothing when no server has a route config.
                 if (_servers?.Any(item => item.HasRouteConfig) == true)
                 {
-                    await RunRouteTestAsync("Manual web UI route probe");
+                    await RunRouteTestAsync("Manual web UI route probe", autoSelectBestServer: false, isAutomatic: false);
                 }
 
                 break;

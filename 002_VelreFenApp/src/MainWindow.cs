@@ -118,13 +118,27 @@ public partial class MainWindow
             // Only one web command runs at a time. The flag is set before the first await and
             // cleared in finally, so a failed command never leaves the UI locked.
             _webCommandBusy = true;
-            RefreshUi();
+            // The `or` pattern binds to `command is`. Selecting a server or games while
+            // disconnected (and not recovered from a previous run) runs "quietly": the page is not
+            // shown as busy and the UI is not refreshed first.
+            _webQuietSelection =
+                _connectionStatus == ConnectionStatus.Disconnected &&
+                !_connectionRecoveredFromPreviousRun &&
+                command is "setAllowedApps" or "selectServer";
             try
             {
+                if (!_webQuietSelection)
+                {
+                    RefreshUi();
+                }
+
                 await ExecuteWebCommandAsync(command, payload);
             }
             finally
             {
+                // Flags are cleared before the final refresh so the published state no longer
+                // shows busy. The success result is sent only after that.
+                _webQuietSelection = false;
                 _webCommandBusy = false;
                 RefreshUi();
             }
