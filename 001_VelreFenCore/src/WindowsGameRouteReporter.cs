@@ -27,7 +27,8 @@ public sealed partial class WindowsGameRouteReporter {
 	private static readonly TimeSpan QuietPeriod = TimeSpan.FromMinutes(2);
 	private static readonly TimeSpan UploadInterval = TimeSpan.FromSeconds(90);
 
-	private static readonly string Outbox = Path.Combine(
+	// Settable so tests can point the queue at a temporary folder.
+	internal static string Outbox = Path.Combine(
 		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 		"Callero", "game-route-reports");
 
@@ -400,7 +401,7 @@ public sealed partial class WindowsGameRouteReporter {
 	private static string Hash(string value) => Convert.ToHexStringLower(
 		SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)));
 
-	private static void SaveReport(string account, Capture capture, DateTimeOffset ended) {
+	internal static void SaveReport(string account, Capture capture, DateTimeOffset ended) {
 		if (capture.IsEmpty) return;
 		var directory = AccountOutbox(account);
 		var report = capture.ToReport(ended);
@@ -467,6 +468,6 @@ public sealed partial class WindowsGameRouteReporter {
 		}
 	}
 
-	private sealed record Settings(string? Account, string? Token, TunnelApp[] Library, bool AllowUpload);
+	internal sealed record Settings(string? Account, string? Token, TunnelApp[] Library, bool AllowUpload);
 	private sealed record ProcessOwner(Capture Capture, string Executable, long CreatedAt);
 }
