@@ -585,20 +585,21 @@ public partial class MainWindow : Window
         StopGameRouteReporter();
         // Timers and the game watcher stop before the tunnel is torn down, so none of them act
         // while the connection goes away. OnClosed cannot await, so the disconnect blocks here
-        // until it finishes.
+        // until it finishes; it runs on the thread pool, since its awaits would otherwise wait for
+        // this blocked UI thread.
         _statusTimer.Stop();
         _relatedAppsRebuildTimer.Stop();
         _runningGameWatcher.Dispose();
 
         try
         {
-            _tunnelController.DisconnectAsync().GetAwaiter().GetResult();
+            Task.Run(() => _tunnelController.DisconnectAsync()).GetAwaiter().GetResult();
 
             // A connection adopted from a previous run is not owned by this session's disconnect,
             // so it is stopped separately.
             if (_connectionRecoveredFromPreviousRun)
             {
-                _tunnelController.StopExistingAsync().GetAwaiter().GetResult();
+                Task.Run(() => _tunnelController.StopExistingAsync()).GetAwaiter().GetResult();
             }
 
             // The active-connection marker is cleared only after startup finished and both stops

@@ -71,7 +71,16 @@ public partial class MainWindow
 
             _webStartupStage = "در حال بررسی اتصال قبلی…";
             RefreshUi();
-            await ReconcileSavedConnectionAsync();
+            if (_authSession is null)
+            {
+                // Signed out, the tunnel left by the last run is not taken over but stopped.
+                await StopSavedConnectionIfPresentAsync("startup without a stored session");
+            }
+            else
+            {
+                await ReconcileSavedConnectionAsync();
+            }
+
             // A stale marker is gone now, so a newer policy may be activated.
             await ApplyPendingAppPolicyAsync(false);
 
@@ -88,6 +97,11 @@ public partial class MainWindow
                 await LoadRemoteRouteCatalogAsync(!_appSettings.PreferBestPingOnStartup);
                 await RestoreLastConnectedServerAsync();
                 _ = RefreshAppPolicyAsync();
+            }
+            else
+            {
+                // A forced update blocks use, so a tunnel taken over from the last run is stopped.
+                await StopRecoveredConnectionIfNeededAsync("startup forced update");
             }
 
             _startupInitialized = true;

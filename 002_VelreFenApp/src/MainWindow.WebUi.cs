@@ -108,7 +108,9 @@ public partial class MainWindow
             active = _subscriptionStatus.HasActivePackage,
             title = TrialTitleText.Text,
             subtitle = TrialSubtitleText.Text,
-            action = TrialActionButton.Content?.ToString() ?? "بررسی اشتراک",
+            // A hidden button (active package) keeps a stale label, so none is sent and the page
+            // shows its default.
+            action = TrialActionButton.Visibility == Visibility.Visible ? TrialActionButton.Content?.ToString() : null,
             enabled = _authSession is not null && !_isCheckingSubscription && !busy
         };
         var model = new
