@@ -146,7 +146,8 @@ public sealed class TunnelTests
         var served = ServeOnceAsync(server, answer);
         using var proxy = await WireSockProbeProxy.StartAsync(default);
 
-        var result = await TunnelInternetProbe.RunAsync(default, proxy.ProxyUri, target, TimeSpan.FromSeconds(1));
+        // A short timeout only where no answer is meant to come; a busy test run still gets its answer.
+        var result = await TunnelInternetProbe.RunAsync(default, proxy.ProxyUri, target, TimeSpan.FromSeconds(answer is null ? 1 : 20));
 
         Assert.Equal((success, timedOut), (result.Success, result.TimedOut));
         Assert.StartsWith(preview, result.OutputPreview);
@@ -173,9 +174,10 @@ public sealed class TunnelTests
         var stream = client.GetStream();
         var head = new StringBuilder();
         var buffer = new byte[1024];
-        while (!head.ToString().Contains("\r\n\r\n"))
+        int read;
+        while (!head.ToString().Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer)) > 0)
         {
-            head.Append(Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer)));
+            head.Append(Encoding.ASCII.GetString(buffer, 0, read));
         }
 
         if (answer is null)
