@@ -1,6 +1,6 @@
 // Stand-in for the Callero backend, which can't be had here: a local server that answers every call
-// CalleroApiClient makes from StubData and its own in-memory state. Sign-in codes are only kept, not
-// sent anywhere; a package is active only after a test calls SetSubscriptionActive.
+// CalleroApiClient makes from StubData and its own in-memory state. Sign-in codes are written to the
+// console in place of an SMS; a package is active only after a test calls SetSubscriptionActive.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -117,7 +117,10 @@ public sealed class StubBackend : IAsyncDisposable
             return Fail(422, "شماره موبایل معتبر نیست.");
         }
 
-        _otps[identifier!] = (RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6"), DateTimeOffset.UtcNow + OtpLifetime);
+        var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        _otps[identifier!] = (code, DateTimeOffset.UtcNow + OtpLifetime);
+        // Stands for the SMS: the person running the stand-in types this code into the App.
+        Console.WriteLine($"sign-in code for {identifier}: {code}");
         return Data(new { Identifier = identifier, ExpiresIn = (int)OtpLifetime.TotalSeconds });
     }
 
