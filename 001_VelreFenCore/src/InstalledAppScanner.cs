@@ -103,8 +103,9 @@ public static class InstalledAppScanner
             .Contains(Path.GetFileNameWithoutExtension(path), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// A file the user picked. One the policy knows keeps the policy's identity so its destinations
-    /// and companions apply.
+    /// A file the user picked, kept as a manual file app without a policy key, so a saved pick
+    /// outlives discovery; one the policy knows still gets its destinations and companions through
+    /// its executable's name.
     /// </summary>
     public static bool TryCreateManualGame(string path, [NotNullWhen(true)] out TunnelApp? game, [NotNullWhen(false)] out string? reason)
     {
@@ -116,10 +117,7 @@ public static class InstalledAppScanner
             return false;
         }
 
-        var fullPath = Path.GetFullPath(path);
-        game = FindByExecutable(policy, fullPath) is { } entry
-            ? CreatePolicyApp(entry, fullPath, ManualSource, null)
-            : CreateFileApp("manual:", fullPath, AppKind.Game, ManualSource);
+        game = CreateFileApp("manual:", Path.GetFullPath(path), AppKind.Game, ManualSource);
         return true;
     }
 

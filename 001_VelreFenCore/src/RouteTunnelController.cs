@@ -61,10 +61,18 @@ public sealed class RouteTunnelController : ITunnelController
         }
     }
 
-    public async Task<ExistingTunnelStatus> ProbeExistingAsync(CancellationToken cancellationToken = default)
+    public Task<ExistingTunnelStatus> ProbeExistingAsync(CancellationToken cancellationToken = default) =>
+        ProbeExistingAsync(null, cancellationToken);
+
+    /// <summary>
+    /// A sing-box engine left by an earlier run is a live connection only when the saved
+    /// connection ran a sing-box profile: one that a WireSock route left for its destinations lost
+    /// WireSock's routing with that run, so it is reported inactive for StopExistingAsync.
+    /// </summary>
+    public async Task<ExistingTunnelStatus> ProbeExistingAsync(string? savedConfigPath, CancellationToken cancellationToken = default)
     {
         var wireSock = await _wireSock.ProbeExistingAsync(cancellationToken);
-        if (wireSock.IsActive)
+        if (wireSock.IsActive || !string.Equals(Path.GetFileName(savedConfigPath), SingBoxConfig.FileName, StringComparison.OrdinalIgnoreCase))
         {
             return wireSock;
         }

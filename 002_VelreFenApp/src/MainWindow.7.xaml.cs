@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<TunnelApp> _apps = [];
     private readonly ObservableCollection<CalleroCatalog> _categories = [];
     private readonly ObservableCollection<ServerLocation> _suggestedServers = [];
-    private readonly ITunnelController _tunnelController = new RouteTunnelController();
+    private readonly RouteTunnelController _tunnelController = new RouteTunnelController();
     private readonly CalleroApiClient _apiClient = new();
     private readonly AuthSessionStore _authSessionStore = new();
     private readonly GameSelectionStore _gameSelectionStore = new();

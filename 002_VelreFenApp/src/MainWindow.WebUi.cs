@@ -516,10 +516,14 @@ public partial class MainWindow
                 break;
             case "brandClick":
                 // The synthetic click carries the current tick count as its timestamp, so the
-                // handler sees it as happening now.
+                // handler sees it as happening now, and the routed event it stands for, without
+                // which WPF refuses the handler's e.Handled.
                 BrandHeaderMouseLeftButtonDown(
                     this,
-                    new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left));
+                    new MouseButtonEventArgs(Mouse.PrimaryDevice, Environment.TickCount, MouseButton.Left)
+                    {
+                        RoutedEvent = UIElement.MouseLeftButtonDownEvent
+                    });
                 break;
             case "openSocial":
                 (string url, string label) = GetWebString(payload, "channel") switch

@@ -132,6 +132,9 @@ public partial class MainWindow
                     RefreshUi();
                 }
 
+                // WebView2 does not support modal UI (file dialogs, message boxes) opened while its
+                // WebMessageReceived handler is on the stack, so the command runs after it returns.
+                await Dispatcher.Yield();
                 await ExecuteWebCommandAsync(command, payload);
             }
             finally

@@ -71,6 +71,13 @@ public sealed class InstalledAppScannerTests : IDisposable
         Assert.True(InstalledAppScanner.TryCreateManualGame(path, out var game, out _));
         Assert.Equal((path, AppKind.Game, "mygame", Dir("Games/MyGame"), (string?)null),
             (game.Path, game.Kind, game.Name, game.InstallDirectory, game.PolicyKey));
+
+        // A policy-known executable picked by hand stays a manual pick, so a rescan keeps it, and
+        // still finds its profile by name.
+        var known = Touch("Games/Other/cs2.exe");
+        Assert.True(InstalledAppScanner.TryCreateManualGame(known, out var pick, out _));
+        Assert.Equal(("manual:" + known, (string?)null, "counter-strike-2"),
+            (pick.Id, pick.PolicyKey, InstalledAppScanner.ResolveDestinationProfile(pick)?.Key));
     }
 
     [Theory]
