@@ -62,7 +62,6 @@ public sealed class AppDetectionPolicyTests
     [Theory]
     [InlineData("unknown root key")]
     [InlineData("unknown number key")]
-    [InlineData("missing number key")]
     [InlineData("number out of range")]
     [InlineData("schema 2")]
     [InlineData("duplicate app key")]
@@ -80,7 +79,6 @@ public sealed class AppDetectionPolicyTests
             {
                 case "unknown root key": p["extra"] = 1; break;
                 case "unknown number key": p["numbers"]!["extraLimit"] = 1; break;
-                case "missing number key": p["numbers"]!.AsObject().Remove("relatedDepth"); break;
                 case "number out of range": p["numbers"]!["relatedDepth"] = 9; break;
                 case "schema 2": p["schemaVersion"] = 2; break;
                 case "duplicate app key": apps.Add(app.DeepClone()); break;

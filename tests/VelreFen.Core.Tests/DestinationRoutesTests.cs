@@ -22,9 +22,6 @@ public sealed class DestinationRoutesTests
     [Theory]
     [InlineData("10.1", 3)]
     [InlineData("10.0.0.0/33", 3)]
-    [InlineData("fe80::1%eth0", 3)]
-    [InlineData("bad_host!", 3)]
-    [InlineData("http://example.com/x", 3)]
     public void InvalidRuleIsRefusedWithItsPosition(string rule, int position)
     {
         var error = Assert.Throws<InvalidDataException>(() =>

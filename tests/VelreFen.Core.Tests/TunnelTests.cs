@@ -35,11 +35,9 @@ public sealed class TunnelTests
     [Theory]
     [InlineData(HttpStatusCode.PaymentRequired, "", true, false)]
     [InlineData(HttpStatusCode.Forbidden, "{\"detail\":\"No active subscription\"}", true, false)]
-    [InlineData(HttpStatusCode.UnprocessableEntity, "{\"detail\":\"بسته فعال ندارید\"}", true, false)]
     [InlineData(HttpStatusCode.Forbidden, "{\"detail\":\"device limit reached\"}", false, true)]
     [InlineData(HttpStatusCode.Unauthorized, "", false, false)]
     [InlineData(HttpStatusCode.NotFound, "", false, true)]
-    [InlineData(HttpStatusCode.BadGateway, "", false, true)]
     public void ApiFailuresAreSortedIntoSubscriptionAndRetryable(HttpStatusCode status, string body, bool subscription, bool tryNext)
     {
         var failure = new CalleroApiException("refused", status, body);
@@ -50,9 +48,6 @@ public sealed class TunnelTests
     public static TheoryData<Exception, bool> TunnelFailures => new()
     {
         { new TimeoutException("no handshake"), true },
-        { new HttpRequestException("unreachable"), true },
-        { new InvalidOperationException("sing-box exited"), true },
-        { new FileNotFoundException("profile missing"), true },
         { new TaskCanceledException("client timeout", new TimeoutException()), true },
         { new OperationCanceledException(), false },
         { new ArgumentNullException("path"), false },

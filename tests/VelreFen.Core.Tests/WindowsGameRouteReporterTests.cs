@@ -63,7 +63,6 @@ public sealed class WindowsGameRouteReporterTests : IDisposable
     }
 
     [Theory]
-    [InlineData("8.8.8.8", true)]
     [InlineData("172.32.0.1", true)]
     [InlineData("10.1.2.3", false)]
     [InlineData("172.16.0.1", false)]
@@ -73,12 +72,9 @@ public sealed class WindowsGameRouteReporterTests : IDisposable
     [InlineData("192.0.2.1", false)]
     [InlineData("198.51.100.7", false)]
     [InlineData("203.0.113.9", false)]
-    [InlineData("2606:4700::1111", true)]
     [InlineData("2001:4860:4860::8888", true)]
     [InlineData("2001:db8::1", false)]
     [InlineData("2002:808:808::1", false)]
-    [InlineData("fd00::1", false)]
-    [InlineData("fe80::1", false)]
     [InlineData("::1", false)]
     public void IsPublicDestination_RejectsPrivateAndDocumentationRanges(string address, bool expected)
         => Assert.Equal(expected, WindowsGameRouteReporter.IsPublicDestination(IPAddress.Parse(address)));

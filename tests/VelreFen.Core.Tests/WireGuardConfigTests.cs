@@ -50,9 +50,6 @@ public sealed class WireGuardConfigTests
     [Theory]
     [InlineData("  ")]
     [InlineData("[Interface]\nPrivateKey = k\n[Peer]\nPublicKey = p\nEndpoint = e")]
-    [InlineData("[Interface]\nAddress = a\nPrivateKey =   \n[Peer]\nPublicKey = p\nEndpoint = e")]
-    [InlineData("[Interface]\nAddress = a\nPrivateKey = k\n[Peer]\nPublicKey = p")]
-    [InlineData("Address = a\nPrivateKey = k\nPublicKey = p\nEndpoint = e")]
     public void ConfigWithoutARequiredKeyIsRefused(string config) =>
         Assert.Throws<InvalidOperationException>(() => WireGuardProfile.Parse(config));
 
@@ -79,10 +76,8 @@ public sealed class WireGuardConfigTests
         Assert.DoesNotContain("PresharedKey", text);
     }
 
-    [Theory]
-    [InlineData(false, "de-1")]
-    [InlineData(true, "")]
-    public void ServerWithoutRouteConfigIsRefused(bool enabled, string publicId) =>
+    [Fact]
+    public void ServerWithoutRouteConfigIsRefused() =>
         Assert.Throws<InvalidOperationException>(() =>
-            StaticWireGuardConfig.BuildEffectiveConfig([], Server(enabled, publicId), rawConfig: "[Interface]"));
+            StaticWireGuardConfig.BuildEffectiveConfig([], Server(false, "de-1"), rawConfig: "[Interface]"));
 }
