@@ -108,7 +108,8 @@ internal static class HardwareFingerprintCollector
         try
         {
             using var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementBaseObject candidate in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject candidate in results)
             {
                 using var item = (ManagementObject)candidate;
                 var value = item[property]?.ToString()?.Trim();

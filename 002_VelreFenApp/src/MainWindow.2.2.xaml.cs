@@ -65,6 +65,13 @@ public partial class MainWindow : Window
                     .Any(rule => string.Equals(rule.Key, saved.PolicyKey, StringComparison.Ordinal));
                 if (!hasPolicyRule)
                 {
+                    // The first pass marked the app at this path allowed; without its rule it
+                    // is not.
+                    foreach (var app in _apps.Where(app => string.Equals(app.Path, saved.Path, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        app.IsAllowed = false;
+                    }
+
                     continue;
                 }
 

@@ -58,6 +58,7 @@ public partial class MainWindow : Window
             if (requiredServerPublicId is not null &&
                 FindRoutableServer(servers, requiredServerPublicId) is null)
             {
+                _lastAction = "مسیر ذخیره‌شده در فهرست تازه نبود؛ لیست قبلی حفظ شد";
                 return;
             }
 

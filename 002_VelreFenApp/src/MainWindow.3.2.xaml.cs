@@ -146,11 +146,12 @@ public partial class MainWindow : Window
                 }
 
                 var config = await EnsureLocationConfigAsync(server, true, null);
-                // The copy is based on _selectedServer, not the local server. The endpoint falls
-                // back to the old value when the profile has no peer endpoint.
-                server = _selectedServer with
+                // The copy is based on the probed server, which the selection may have left while
+                // the config was fetched. The endpoint falls back to the old value when the
+                // profile has no peer endpoint.
+                server = server with
                 {
-                    Endpoint = config.Profile?.PeerEndpoint ?? _selectedServer.Endpoint
+                    Endpoint = config.Profile?.PeerEndpoint ?? server.Endpoint
                 };
             }
             catch (Exception ex)

@@ -70,9 +70,9 @@ public partial class MainWindow
     private async void OnRelatedAppsRebuildTick(object? sender, EventArgs e)
     {
         _relatedAppsRebuildTimer.Stop();
-        // While a web command is running the rebuild is postponed by re-arming the timer rather
-        // than dropped.
-        if (_webCommandBusy)
+        // While a web command or an earlier rebuild is running the rebuild is postponed by
+        // re-arming the timer rather than dropped.
+        if (_webCommandBusy || _isRefreshingAllowedApps)
         {
             _relatedAppsRebuildTimer.Start();
             return;
@@ -83,8 +83,8 @@ public partial class MainWindow
 
     private async System.Threading.Tasks.Task RefreshTunnelAllowedAppsAsync()
     {
-        // A refresh already in progress makes later ticks return here, so two rebuilds never
-        // overlap.
+        // A refresh already in progress makes a later call return here, so two rebuilds never
+        // overlap; the timer tick re-arms instead, so its change is applied afterwards.
         if (_connectionStatus != ConnectionStatus.Connected || _isRefreshingAllowedApps)
         {
             return;

@@ -443,8 +443,11 @@ public partial class MainWindow : Window
         }
 
         DiagnosticsLog.Info($"Opening Callero update download URL. version={updateInfo.Version}; url={updateInfo.DownloadUrl}");
-        OpenExternalUrl(updateInfo.DownloadUrl, "دانلود به‌روزرسانی");
-        _lastAction = "صفحه دانلود نسخه جدید باز شد";
+        if (OpenExternalUrl(updateInfo.DownloadUrl, "دانلود به‌روزرسانی"))
+        {
+            _lastAction = "صفحه دانلود نسخه جدید باز شد";
+        }
+
         RefreshUi();
     }
 
@@ -459,8 +462,11 @@ public partial class MainWindow : Window
         }
 
         DiagnosticsLog.Info($"Opening Callero update changelog URL. version={updateInfo.Version}; url={updateInfo.ChangelogUrl}");
-        OpenExternalUrl(updateInfo.ChangelogUrl, "تغییرات نسخه");
-        _lastAction = "صفحه تغییرات نسخه باز شد";
+        if (OpenExternalUrl(updateInfo.ChangelogUrl, "تغییرات نسخه"))
+        {
+            _lastAction = "صفحه تغییرات نسخه باز شد";
+        }
+
         RefreshUi();
     }
 
@@ -477,16 +483,17 @@ public partial class MainWindow : Window
         RefreshUi();
     }
 
-    private void OpenExternalUrl(string url, string actionLabel)
+    private bool OpenExternalUrl(string url, string actionLabel)
     {
         // Only absolute http and https addresses reach the shell, since UseShellExecute would hand
-        // any other scheme to whatever handler is registered for it.
+        // any other scheme to whatever handler is registered for it. False means rejected, with
+        // the reason already in _lastAction.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
             || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             _lastAction = actionLabel + " آدرس معتبر ندارد";
             DiagnosticsLog.Warn($"External URL rejected for {actionLabel}: {url}");
-            return;
+            return false;
         }
 
         Process.Start(new ProcessStartInfo
@@ -494,6 +501,7 @@ public partial class MainWindow : Window
             FileName = uri.ToString(),
             UseShellExecute = true
         });
+        return true;
     }
 
     private void OpenLogFolderClick(object sender, RoutedEventArgs e)

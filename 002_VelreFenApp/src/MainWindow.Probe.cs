@@ -30,6 +30,7 @@ public partial class MainWindow
         _routeTestFinishedAt = null;
         _routeTestSummary = string.Empty;
         _routeTestCancellation = new CancellationTokenSource();
+        var serversBeforeTest = _servers.ToList();
         RefreshUi();
         // Lets the busy state render before the probes start.
         await Dispatcher.Yield(DispatcherPriority.Render);
@@ -39,6 +40,15 @@ public partial class MainWindow
         }
         catch (OperationCanceledException)
         {
+            // Routes still queued or being measured get back the state they had before the run.
+            foreach (var server in serversBeforeTest)
+            {
+                if (GetLatestServer(server) is { TestState: "queued" or "testing" } latest)
+                {
+                    MarkServerTestState(latest, server.TestState, server.HealthLabel);
+                }
+            }
+
             _lastAction = "تست مسیرها متوقف شد";
             _routeTestSummary = "بررسی مسیرها متوقف شد";
             _routeTestFinishedAt = DateTimeOffset.Now;

@@ -363,7 +363,7 @@ public partial class MainWindow
                     _isScanningAppLibrary = true;
                     try
                     {
-                        RefreshAppPolicyAsync();
+                        await RefreshAppPolicyAsync();
                         IReadOnlyList<TunnelApp> detected = await Task.Run(() => InstalledAppScanner.DiscoverApps());
                         LoadDetectedGames(detected, false);
                         _gameSelectionStore.Save(_apps, true);
@@ -441,7 +441,8 @@ public partial class MainWindow
                 if (payload.ValueKind == JsonValueKind.Object)
                 {
                     // Applied only for a boolean that differs from the current value. An active
-                    // connection is closed, the setting changed, then reconnected. Declining the
+                    // connection is closed, the setting changed, then reconnected; a reconnect
+                    // error string is rethrown so the page shows it. Declining the
                     // prompt skips the rest of this payload, including autoTest and defaultServer.
                     if (payload.TryGetProperty("networkLock", out JsonElement networkLock) &&
                         networkLock.ValueKind is JsonValueKind.True or JsonValueKind.False &&
@@ -462,9 +463,9 @@ public partial class MainWindow
                         }
 
                         NetworkLockCheck.IsChecked = networkLock.GetBoolean();
-                        if (reconnect)
+                        if (reconnect && await ConnectSelectedServerAsync() is { } reconnectError)
                         {
-                            await ConnectSelectedServerAsync();
+                            throw new InvalidOperationException(reconnectError);
                         }
                     }
 
