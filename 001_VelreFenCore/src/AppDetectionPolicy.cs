@@ -88,12 +88,12 @@ public sealed record AppDetectionPolicy(
         foreach (var number in numbers.EnumerateObject())
         {
             var range = NumberRanges[number.Name];
-            Require(number.Value.TryGetInt32(out var value) && value >= range.Item1 && value <= range.Item2,
+            Require(number.Value.ValueKind == JsonValueKind.Number && number.Value.TryGetInt32(out var value) && value >= range.Item1 && value <= range.Item2,
                 "Invalid numeric limit.");
         }
         var priorities = root.GetProperty("sourcePriorities");
         foreach (var priority in priorities.EnumerateObject())
-            Require(priority.Value.TryGetInt32(out var value) && value is >= 0 and <= 1000, "Invalid discovery priority.");
+            Require(priority.Value.ValueKind == JsonValueKind.Number && priority.Value.TryGetInt32(out var value) && value is >= 0 and <= 1000, "Invalid discovery priority.");
         var apps = root.GetProperty("applications");
         Require(apps.ValueKind == JsonValueKind.Array && apps.GetArrayLength() <= 500, "Invalid applications.");
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

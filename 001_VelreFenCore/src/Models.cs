@@ -177,9 +177,9 @@ PersistentKeepalive = {8}
         // rather than a BOM.
         File.WriteAllText(configPath, content, Utf8NoBom);
         DiagnosticsLog.Info("Wrote " + TunnelProtocol.DisplayName(protocol) + " profile for WireSock: " + configPath);
-        // The logged endpoint prefers the profile's peer, then the server, then the default; a raw
-        // config's endpoint is not reflected here.
-        DiagnosticsLog.Info(TunnelProtocol.DisplayName(protocol) + " endpoint: " + (server?.DisplayName ?? FreeServerName) + " | " + (profile?.PeerEndpoint ?? server?.Endpoint ?? DefaultEndpoint));
+        // The logged endpoint prefers the profile's peer, then the server's non-blank one, then the
+        // default, as the written config does; a raw config's endpoint is not reflected here.
+        DiagnosticsLog.Info(TunnelProtocol.DisplayName(protocol) + " endpoint: " + (server?.DisplayName ?? FreeServerName) + " | " + (profile?.PeerEndpoint ?? (string.IsNullOrWhiteSpace(server?.Endpoint) ? DefaultEndpoint : server.Endpoint)));
         DiagnosticsLog.Info("Internal health-check app routed through WireSock: " + (internalHealthCheckAppPath ?? "<unknown>"));
         // Only the redacted form of the full config, which contains keys, is logged.
         DiagnosticsLog.Info(TunnelProtocol.DisplayName(protocol) + " profile preview:\n" + DiagnosticsLog.RedactSensitive(content));

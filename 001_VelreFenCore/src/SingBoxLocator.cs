@@ -41,9 +41,10 @@ public static class SingBoxLocator {
     }
 
     private static IEnumerable<string> GetBaseDirectories() {
-        // AppContext.BaseDirectory comes first. An empty ProcessPath yields a null directory,
-        // which is filtered out, and duplicates are removed case-insensitively.
-        string?[] directories = [AppContext.BaseDirectory, Path.GetDirectoryName(Environment.ProcessPath ?? string.Empty)];
+        // AppContext.BaseDirectory comes first, without its trailing separator so that it matches
+        // the process directory. An empty ProcessPath yields a null directory, which is filtered
+        // out, and duplicates are removed case-insensitively.
+        string?[] directories = [Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), Path.GetDirectoryName(Environment.ProcessPath ?? string.Empty)];
         foreach (var path in directories.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase))
             yield return path!;
     }

@@ -259,12 +259,13 @@ public static class WireSockLocator
     {
         var paths = new[]
         {
-            AppContext.BaseDirectory,
+            Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory),
             Path.GetDirectoryName(Environment.ProcessPath ?? string.Empty)
         };
 
         // The base directory and process directory are often the same, so duplicates are dropped
-        // ignoring case. A null directory from an empty process path is filtered out.
+        // ignoring case, the base directory's trailing separator trimmed above. A null directory
+        // from an empty process path is filtered out.
         foreach (var path in paths.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             yield return Path.Combine(path!, "WireSock");

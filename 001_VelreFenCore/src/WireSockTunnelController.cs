@@ -258,6 +258,13 @@ public sealed class WireSockTunnelController : ITunnelController
             var monitorCancellation = new CancellationTokenSource();
             lock (_syncRoot)
             {
+                // A connect that overlapped this one and stored its session first keeps it; this
+                // one fails, and the catch below takes its own session down.
+                if (_sdkSession is not null)
+                {
+                    throw new InvalidOperationException("Another connect finished while this one was starting.");
+                }
+
                 _sdkSession = session;
                 _destinationTunnel = destinationTunnel;
                 _monitorCancellation = monitorCancellation;
