@@ -88,7 +88,7 @@ public sealed record AppDetectionPolicy(
         foreach (var number in numbers.EnumerateObject())
         {
             var range = NumberRanges[number.Name];
-            Require(number.Value.ValueKind == JsonValueKind.Number && number.Value.TryGetInt32(out var value) && value >= range.Item1 && value <= range.Item2,
+            Require(number.Value.ValueKind == JsonValueKind.Number && number.Value.TryGetInt32(out var value) && value >= range.Min && value <= range.Max,
                 "Invalid numeric limit.");
         }
         var priorities = root.GetProperty("sourcePriorities");

@@ -17,14 +17,14 @@ public sealed record DeviceFingerprintPayload(
 
     public object ToBody() => new
     {
-        machine_guid = Empty(MachineGuid),
-        baseboard = Empty(Baseboard),
-        disk = Empty(Disk),
-        cpu = Empty(Cpu)
+        machine_guid = NullIfBlank(MachineGuid),
+        baseboard = NullIfBlank(Baseboard),
+        disk = NullIfBlank(Disk),
+        cpu = NullIfBlank(Cpu)
     };
 
     /// <summary>
     /// Blank values become null instead of whitespace. Other values are trimmed.
     /// </summary>
-    private static string? Empty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

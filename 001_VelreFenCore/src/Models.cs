@@ -263,10 +263,7 @@ public static class TunnelProtocol
     }
 
     public static bool IsSupported(string? value)
-    {
-        var normalized = Normalize(value);
-        return normalized is WireGuard or AmneziaWireGuard;
-    }
+        => Normalize(value) is WireGuard or AmneziaWireGuard;
 
     public static string DisplayName(string? value)
         => Normalize(value) is AmneziaWireGuard ? "AmneziaWG" : "WireGuard";

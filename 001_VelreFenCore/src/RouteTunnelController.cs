@@ -43,8 +43,7 @@ public sealed class RouteTunnelController : ITunnelController
             SingBoxConfig.BindDestinationUplink(request.ConfigPath, WindowsUplink.Find());
         }
 
-        var engine = await SingBoxEngine.StartAsync(request.ConfigPath, request.Destinations, cancellationToken);
-        _singBox = engine;
+        _singBox = await SingBoxEngine.StartAsync(request.ConfigPath, request.Destinations, cancellationToken);
         DiagnosticsLog.Info("CONNECT_RESULT=SINGBOX_STARTED. app_state=Connected.");
         return ConnectionStatus.Connected;
     }

@@ -125,7 +125,7 @@ public sealed class RunningGameWatcher : IDisposable
                 return;
             }
 
-            var relatedPath = ResolveRelatedPaths(snapshot, watchedGamePaths, includeLauncher, out var anyGameRunning);
+            var relatedPaths = ResolveRelatedPaths(snapshot, watchedGamePaths, includeLauncher, out var anyGameRunning);
             RelatedProcessesChangedEventArgs? args = null;
             lock (_syncRoot)
             {
@@ -137,7 +137,7 @@ public sealed class RunningGameWatcher : IDisposable
                 }
 
                 // This must be computed before the loop below adds the paths to the reported set.
-                var hasNewRelatedFile = relatedPath.Any(path => !_reportedPaths.Contains(path));
+                var hasNewRelatedFile = relatedPaths.Any(path => !_reportedPaths.Contains(path));
                 var anyGameChanged = anyGameRunning != _lastAnyGameRunning;
                 // While a game runs, the reported set only grows, so a related process that exits
                 // stays reported until every watched game stops.
@@ -147,7 +147,7 @@ public sealed class RunningGameWatcher : IDisposable
                 }
                 else
                 {
-                    foreach (var path in relatedPath)
+                    foreach (var path in relatedPaths)
                     {
                         _reportedPaths.Add(path);
                     }

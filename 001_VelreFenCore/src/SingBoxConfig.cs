@@ -98,14 +98,13 @@ public static class SingBoxConfig {
             }
             tunOptions["route_address"] = DestinationRoutes.AsJsonArray(routedAddresses);
         }
-        var tun = tunOptions;
         var direct = new JsonObject { ["type"] = DirectTag, ["tag"] = DirectTag };
 
         var root = new JsonObject {
             ["log"] = new JsonObject { ["level"] = "warn", ["timestamp"] = true },
             ["dns"] = BuildDns(destinations),
             ["inbounds"] = new JsonArray {
-                tun,
+                tunOptions,
                 new JsonObject {
                     ["type"] = "mixed", ["tag"] = ProbeTag,
                     ["listen"] = System.Net.IPAddress.Loopback.ToString(),

@@ -33,7 +33,7 @@ public sealed record WireGuardProfile(
             PresharedKey: "PRESHARED_KEY_PLACEHOLDER",
             PeerEndpoint: string.IsNullOrWhiteSpace(endpoint) ? "203.0.113.10:51820" : endpoint,
             AllowedIps: "0.0.0.0/0,::/0",
-            PersistentKeepalive: 25);
+            PersistentKeepalive: StaticWireGuardConfig.PersistentKeepalive);
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ public sealed record WireGuardProfile(
     {
         // A non-numeric or negative value falls back to 25 instead of failing. An explicit "0"
         // parses to 0, and ToConfigText then omits the line.
-        return uint.TryParse(value, out var parsed) ? parsed : 25;
+        return uint.TryParse(value, out var parsed) ? parsed : StaticWireGuardConfig.PersistentKeepalive;
     }
 
     private static string StripInlineComment(string value)

@@ -79,7 +79,7 @@ try {
         {
             EngineId = engine.Id,
             Namespaces = Namespaces(destinations),
-            DnsAddress = "172.19.0.2"
+            DnsAddress = SingBoxConfig.DestinationDnsAddress
         });
         var startInfo = new ProcessStartInfo
         {

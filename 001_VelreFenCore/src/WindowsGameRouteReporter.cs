@@ -32,9 +32,9 @@ public sealed partial class WindowsGameRouteReporter {
 		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 		"Callero", "game-route-reports");
 
-	private static readonly StringComparer Paths = StringComparer.OrdinalIgnoreCase;
+	private static readonly StringComparer PathComparer = StringComparer.OrdinalIgnoreCase;
 
-	private static readonly HashSet<string> Browsers = new(Paths) {
+	private static readonly HashSet<string> Browsers = new(PathComparer) {
 		"chrome.exe", "msedge.exe", "firefox.exe", "opera.exe", "brave.exe", "vivaldi.exe"
 	};
 
@@ -44,7 +44,7 @@ public sealed partial class WindowsGameRouteReporter {
 	// Windows remains the authoritative machine/session scope for process ownership.
 	private readonly uint? _windowsSessionId =
 		ProcessTreeSnapshot.GetWindowsSessionId(Environment.ProcessId);
-	private readonly Dictionary<string, Capture> _captures = new(Paths);
+	private readonly Dictionary<string, Capture> _captures = new(PathComparer);
 	private readonly Dictionary<int, ProcessOwner> _processOwners = [];
 	/// <summary>
 	/// This flag is read without the lock as a fast path in the trace handlers. It is written only
@@ -53,9 +53,9 @@ public sealed partial class WindowsGameRouteReporter {
 	private volatile bool _hasProcessOwners;
 	private Settings _settings = new(null, null, [], false);
 	private TunnelApp[] _indexedLibrary = [];
-	private Dictionary<string, TunnelApp> _games = new(Paths);
-	private Dictionary<string, string[]> _companionPaths = new(Paths);
-	private HashSet<string> _gameNames = new(Paths);
+	private Dictionary<string, TunnelApp> _games = new(PathComparer);
+	private Dictionary<string, string[]> _companionPaths = new(PathComparer);
+	private HashSet<string> _gameNames = new(PathComparer);
 	private DateTimeOffset _lastGameSeen;
 	private CancellationTokenSource? _upload;
 
@@ -228,8 +228,7 @@ public sealed partial class WindowsGameRouteReporter {
 				if (!_hasProcessOwners || e.ProviderGuid != DnsProvider || (int)e.ID != 3008) return;
 				lock (_captureLock) {
 					if (!TryResolveOwner(e, out var owner)) return;
-					var queryValue = e.PayloadByName("QueryName") as string;
-					var query = queryValue?.TrimEnd('.');
+					var query = (e.PayloadByName("QueryName") as string)?.TrimEnd('.');
 					// A DNS name must contain a dot, must not be an IP literal, and must be a
 					// valid host name.
 					if (string.IsNullOrWhiteSpace(query) || !query.Contains('.') ||
@@ -267,9 +266,9 @@ public sealed partial class WindowsGameRouteReporter {
 			if (!ReferenceEquals(_indexedLibrary, _settings.Library)) {
 				_indexedLibrary = _settings.Library;
 				_games = _indexedLibrary.Where(InstalledAppScanner.IsGameRouteReportTarget)
-					.DistinctBy(game => game.Path, Paths).ToDictionary(game => game.Path, Paths);
-				_gameNames = _games.Keys.Select(Path.GetFileName).ToHashSet(Paths);
-				_companionPaths = new(Paths);
+					.DistinctBy(game => game.Path, PathComparer).ToDictionary(game => game.Path, PathComparer);
+				_gameNames = _games.Keys.Select(Path.GetFileName).ToHashSet(PathComparer);
+				_companionPaths = new(PathComparer);
 			}
 			_processOwners.Clear();
 			// Work continues when captures exist but no games are indexed, so those captures can
@@ -288,7 +287,7 @@ public sealed partial class WindowsGameRouteReporter {
 			var active = all.Values.Where(p => p.ExecutablePath is { } path &&
 				_games.ContainsKey(path) &&
 				ProcessTreeSnapshot.GetWindowsSessionId(p.ProcessId) == _windowsSessionId)
-				.GroupBy(p => p.ExecutablePath!, Paths).ToArray();
+				.GroupBy(p => p.ExecutablePath!, PathComparer).ToArray();
 			// A running game resets the quiet period and cancels any upload in flight.
 			if (active.Length != 0) {
 				_lastGameSeen = now;
@@ -303,9 +302,9 @@ public sealed partial class WindowsGameRouteReporter {
 					_companionPaths.Add(game.Path, companionPaths =
 						InstalledAppScanner.GetRouteReportCompanionPaths(game).ToArray());
 				var related = RunningGameWatcher.ResolveRelatedProcesses(
-					all, new HashSet<string>(Paths) { game.Path }, true, out _, false);
+					all, new HashSet<string>(PathComparer) { game.Path }, true, out _, false);
 				var companions = all.Values.Where(p => p.ExecutablePath is { } path &&
-					companionPaths.Contains(path, Paths) &&
+					companionPaths.Contains(path, PathComparer) &&
 					ProcessTreeSnapshot.GetWindowsSessionId(p.ProcessId) is { } session &&
 					(session == 0 || session == _windowsSessionId));
 				foreach (var process in related.Concat(companions)) {
@@ -332,7 +331,7 @@ public sealed partial class WindowsGameRouteReporter {
 			// Calls from ProcessStart pass false, so captures end only on the timer loop.
 			if (!finalizeEnded) return;
 
-			var activePaths = active.Select(group => group.Key).ToHashSet(Paths);
+			var activePaths = active.Select(group => group.Key).ToHashSet(PathComparer);
 			// ToArray copies the keys because entries are removed while iterating.
 			foreach (var path in _captures.Keys.Where(path => !activePaths.Contains(path)).ToArray()) {
 				SaveReport(_settings.Account!, _captures[path], now);
@@ -458,11 +457,11 @@ public sealed partial class WindowsGameRouteReporter {
 		public WindowsGameRouteReport ToReport(DateTimeOffset ended) {
 			var executable = Path.GetFileName(game.Path).ToLowerInvariant();
 			var name = game.Name.Trim();
-			var policy = game.PolicyKey?.ToLowerInvariant();
-			if (string.IsNullOrWhiteSpace(policy) || policy.Length > 160 ||
-				policy.Any(c => !(char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_')))
-				policy = "exe-" + Hash(executable + "\n" + name.ToLowerInvariant());
-			return new(Guid.NewGuid(), policy, name.Length <= 160 ? name : name[..160],
+			var gameKey = game.PolicyKey?.ToLowerInvariant();
+			if (string.IsNullOrWhiteSpace(gameKey) || gameKey.Length > 160 ||
+				gameKey.Any(c => !(char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_')))
+				gameKey = "exe-" + Hash(executable + "\n" + name.ToLowerInvariant());
+			return new(Guid.NewGuid(), gameKey, name.Length <= 160 ? name : name[..160],
 				executable, started, ended < started ? started : ended,
 				_counts.Select(entry => entry.Key with { Count = entry.Value }).ToArray());
 		}
