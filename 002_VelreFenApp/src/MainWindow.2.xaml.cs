@@ -411,7 +411,7 @@ public partial class MainWindow : Window
     private static string BuildLocationConfigCacheKey(ServerLocation server, RouteTransport? transport)
     {
         return transport is null
-            ? server.PublicId!
+            ? server.PublicId
             : server.PublicId + "|" + transport.CacheKey;
     }
 

@@ -253,7 +253,7 @@ public partial class MainWindow
     )
     {
         // Any protocol that does not normalize to "singbox" is written as a WireGuard profile.
-        if (TunnelProtocol.Normalize(locationConfig.Protocol) != "singbox")
+        if (TunnelProtocol.Normalize(locationConfig.Protocol) != RouteTunnelController.SingBoxProtocol)
         {
             return StaticWireGuardConfig.WriteEffectiveConfig(
                 allowedApps,
@@ -328,7 +328,7 @@ public partial class MainWindow
 
             // Sing-box profiles need the port and destinations chosen at connect time.
             if (locationConfig != null &&
-                TunnelProtocol.Normalize(locationConfig.Protocol) == "singbox")
+                TunnelProtocol.Normalize(locationConfig.Protocol) == RouteTunnelController.SingBoxProtocol)
             {
                 _configPath = null;
                 _lastAction = lastAction;

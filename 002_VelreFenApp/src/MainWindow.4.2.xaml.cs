@@ -75,7 +75,7 @@ public partial class MainWindow
         }
     }
 
-    private void ClientWebView_Disposed(object? sender, EventArgs e)
+    private void MainWindowClosed(object? sender, EventArgs e)
     {
         // Anything still awaiting readiness is cancelled rather than left waiting on a view that
         // is gone.
@@ -129,7 +129,7 @@ public partial class MainWindow
             // Jitter is the mean absolute change between consecutive replies in arrival order, not
             // a standard deviation: replies 20, 30, 25 give (10 + 5) / 2 = 7.5 ms. A single reply
             // has no pairs, so jitter is 0.
-            double jit = replies.Count > 1
+            double jitter = replies.Count > 1
                 ? replies.Zip(replies.Skip(1), (a, b) => Math.Abs(b - a)).Average()
                 : 0;
             // Loss is the share of samples with no reply: 10 samples and 7 replies give (10 - 7) /
@@ -138,7 +138,7 @@ public partial class MainWindow
             double loss = ((double)(samples - replies.Count) / samples) * 100;
             return new RouteProbeResult(
                 host, samples, replies.Count,
-                avg, replies.Min(), replies.Max(), jit, loss,
+                avg, replies.Min(), replies.Max(), jitter, loss,
                 method, IsEstimate: false);
         }
 

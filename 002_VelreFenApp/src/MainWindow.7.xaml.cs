@@ -56,8 +56,10 @@ public partial class MainWindow : Window
 
     // ICMP echoes per route probe; the loss figure is the share of these that got no reply.
     private const int RouteProbeIcmpSamples = 4;
-    // Clicks on the brand that unlock the routing test targets; also the startup poll step in ms.
+    // Clicks on the brand that unlock the routing test targets.
     private const int RoutingTestUnlockClickThreshold = 7;
+    // Poll step, in ms, of the startup route test's wait for a subscription check in flight.
+    private const int SubscriptionWaitPollMilliseconds = 7;
     private const string WebViewRuntimeDownloadUrl = "https://developer.microsoft.com/microsoft-edge/webview2/";
 
     private readonly SolidColorBrush _activeNavBrush;
@@ -477,11 +479,11 @@ public partial class MainWindow : Window
 
         var subscriptionWaitStartedAt = DateTimeOffset.UtcNow;
         // Waits at most about 5 seconds for a subscription check already in flight, polling at
-        // RoutingTestUnlockClickThreshold. After that it reads _subscriptionStatus as it stands or
+        // SubscriptionWaitPollMilliseconds. After that it reads _subscriptionStatus as it stands or
         // asks again.
         while (_isCheckingSubscription && DateTimeOffset.UtcNow - subscriptionWaitStartedAt < TimeSpan.FromSeconds(5))
         {
-            await Task.Delay(RoutingTestUnlockClickThreshold);
+            await Task.Delay(SubscriptionWaitPollMilliseconds);
         }
 
         var subscription = _subscriptionStatus.HasActivePackage
@@ -546,20 +548,20 @@ public partial class MainWindow : Window
             // example, 1280 at DpiScaleX 1.5 gives 1920. A size that rounds to zero or less is
             // sent as null.
             var dpi = VisualTreeHelper.GetDpi(this);
-            var fontPixelsPerInch = (int)Math.Round(dpi.PixelsPerInchX);
-            var fontScalePercent = (int)Math.Round(dpi.DpiScaleX * 100d);
+            var screenDpi = (int)Math.Round(dpi.PixelsPerInchX);
+            var screenScalePercent = (int)Math.Round(dpi.DpiScaleX * 100d);
             var displayWidth = ToPixelSize(SystemParameters.PrimaryScreenWidth, dpi.DpiScaleX);
             var displayHeight = ToPixelSize(SystemParameters.PrimaryScreenHeight, dpi.DpiScaleY);
             var displayResolution = displayWidth > 0 && displayHeight > 0 ? $"{displayWidth}x{displayHeight}" : null;
             var workAreaWidth = ToPixelSize(SystemParameters.WorkArea.Width, dpi.DpiScaleX);
             var workAreaHeight = ToPixelSize(SystemParameters.WorkArea.Height, dpi.DpiScaleY);
-            var windowResolution = workAreaWidth > 0 && workAreaHeight > 0 ? $"{workAreaWidth}x{workAreaHeight}" : null;
+            var workAreaResolution = workAreaWidth > 0 && workAreaHeight > 0 ? $"{workAreaWidth}x{workAreaHeight}" : null;
             _apiClient.SetClientMetadata(ClientRequestMetadata.Create(
                 "WPF",
                 displayResolution,
-                windowResolution,
-                fontPixelsPerInch > 0 ? fontPixelsPerInch : null,
-                fontScalePercent > 0 ? fontScalePercent : null,
+                workAreaResolution,
+                screenDpi > 0 ? screenDpi : null,
+                screenScalePercent > 0 ? screenScalePercent : null,
                 GetMonitorCount()));
         }
         catch (Exception ex)

@@ -235,8 +235,7 @@ public partial class MainWindow
                 // The result must be 6–32 characters of ASCII digits or '+'.
                 string phone = new(NormalizeWebDigits(GetWebString(payload, "phone"))
                     .Where(c => !char.IsWhiteSpace(c) && c is not ('(' or ')' or '-')).ToArray());
-                int phoneLength = phone.Length;
-                if (phoneLength is < 6 or > 32 || phone.Any(c => !char.IsAsciiDigit(c) && c != '+'))
+                if (phone.Length is < 6 or > 32 || phone.Any(c => !char.IsAsciiDigit(c) && c != '+'))
                 {
                     throw new ArgumentException("شماره تلفن را درست وارد کنید.");
                 }
@@ -477,7 +476,7 @@ public partial class MainWindow
 
                     // Any value other than "bestPing" or "lastServer" throws, but earlier settings
                     // in the payload stay applied. The store is written only on change.
-                    if (payload.TryGetProperty("defaultServer", out JsonElement defaultServer))
+                    if (payload.TryGetProperty("defaultServer", out _))
                     {
                         bool preferBestPing = GetWebString(payload, "defaultServer") switch
                         {

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         // case count once.
         var selectedPaths = apps
             .Where(app => !string.IsNullOrWhiteSpace(app.Path))
-            .Select(app => app.Path!)
+            .Select(app => app.Path)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Resets every listed app, so anything not in the saved set is deselected.
