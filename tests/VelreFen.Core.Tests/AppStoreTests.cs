@@ -4,7 +4,7 @@ using Xunit;
 
 namespace VelreFen.Core.Tests;
 
-// The App's JSON stores, compiled in from 002_VelreFenApp/src; each test gets its own folder.
+// The App's JSON stores, compiled in from VelreFen.App/src; each test gets its own folder.
 public sealed class AppStoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("callero-store-").FullName;
