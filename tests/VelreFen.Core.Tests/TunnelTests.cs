@@ -142,7 +142,7 @@ public sealed class TunnelTests
         using var proxy = await WireSockProbeProxy.StartAsync(default);
 
         // A short timeout only where no answer is meant to come; a busy test run still gets its answer.
-        var result = await TunnelInternetProbe.RunAsync(default, proxy.ProxyUri, target, TimeSpan.FromSeconds(answer is null ? 1 : 20));
+        var result = await TunnelInternetProbe.RunAsync(default, proxy.ProxyUri, target, TimeSpan.FromSeconds(answer is null ? 5 : 20));
 
         Assert.Equal((success, timedOut), (result.Success, result.TimedOut));
         Assert.StartsWith(preview, result.OutputPreview);
